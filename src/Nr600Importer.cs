@@ -457,9 +457,7 @@ namespace Evvivo.Nr600Importer
                         if (!data.ChannelEnabled) continue;
                         data.TriggerTime = unit.TriggerTime;
                         data.OffsetX = unit.OffsetX;
-                        // The post-increment means GetDeltaX below receives the next index, unlike
-                        // the data reader above, which increments afterwards.
-                        data.SamlingData = unit.SamplingDataToMeasData(data.InputRange, enableChannelCount++);
+                        data.SamlingData = unit.SamplingDataToMeasData(data.InputRange, enableChannelCount);
                         if (!data.SlopeY.Equals(1d) || !data.OffsetY.Equals(0d))
                         {
                             data.SamlingData = data.SamlingData.Select(val => val * (float)data.SlopeY + (float)data.OffsetY).ToArray();
@@ -473,6 +471,7 @@ namespace Evvivo.Nr600Importer
                                 data.Comment = data.Comment.TrimEnd('\0').JoinString(interpolationFcatorCnt + "points interpolated").CutByteString(256);
                             }
                         }
+                        enableChannelCount++;
                     }
                 }
             }

@@ -194,11 +194,11 @@ namespace Evvivo.Nr600Importer
         }
 
         /// <summary>
-        /// True only after the index has moved past SamplingDataCount, not when it equals it.
+        /// True once the index reaches SamplingDataCount.
         /// </summary>
         public bool IsFullSamplingDatas()
         {
-            return CurrentDataIndex > SamplingDataCount;
+            return CurrentDataIndex >= SamplingDataCount;
         }
 
         internal void ResetSamplingCount()

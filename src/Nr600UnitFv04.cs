@@ -104,14 +104,14 @@ namespace Evvivo.Nr600Importer
         private static float MeasPulse(short data)
         {
             var units = new float[] { 1.0E-02f, 1.0E-01f, 5.0E-01f, 1.0E+00f };
-            // For negative data the shift is negative, so the array index throws.
-            return ((data + 32500) & ~0xc000) * units[data >> 14];
+            var value = data + 32500;
+            return (value & ~0xc000) * units[value >> 14];
         }
 
-        private short MeasCount(short data)
+        private ushort MeasCount(short data)
         {
-            // Wraps the sum into 16 bits; values above 32767 come back negative.
-            return (short)((data + 32500) & 0xffff);
+            // Wraps the sum into 16 bits and keeps it unsigned.
+            return (ushort)((data + 32500) & 0xffff);
         }
     }
 }
