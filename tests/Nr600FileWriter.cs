@@ -32,18 +32,18 @@ namespace Evvivo.Nr600Importer.Tests
         {
             public int Id = 1;
             public int Type = 0x81;
+            /// <summary>
+            /// In milliseconds (unit code 3).
+            /// </summary>
             public ushort SamplingTime = 1;
-            public ushort TimeUnit = 3;
             /// <summary>
             /// Read first in the CA04 and FV04 blocks.
             /// </summary>
             public int InputType;
-            public bool Differential;
-            public bool Current;
             /// <summary>
-            /// CA04: the sensor unit byte of channels 0 to 3.
+            /// HA08: current input, single-ended.
             /// </summary>
-            public byte[] SensorUnits = new byte[4];
+            public bool Current;
             /// <summary>
             /// C512: the message names; null marks a disabled message.
             /// </summary>
@@ -142,13 +142,13 @@ namespace Evvivo.Nr600Importer.Tests
         {
             w.Write(new byte[8]);
             w.Write(unit.SamplingTime);
-            w.Write(unit.TimeUnit);
+            w.Write((ushort)3);
             w.Write(new byte[20]);
             switch (unit.Type)
             {
                 case 0x82:
                     w.Write(0);
-                    w.Write(new[] { (byte)(unit.Differential ? 1 : 0), (byte)(unit.Current ? 1 : 0), (byte)0, (byte)0 });
+                    w.Write(new[] { (byte)0, (byte)(unit.Current ? 1 : 0), (byte)0, (byte)0 });
                     break;
                 case 0x83:
                     w.Write(0);
@@ -165,13 +165,9 @@ namespace Evvivo.Nr600Importer.Tests
                     w.Write(new byte[24 * (128 - unit.Messages.Length) + 300]);
                     break;
                 case 0x88:
+                    // Four channel records follow, each with sensor unit 0.
                     w.Write(unit.InputType);
-                    w.Write(new byte[20]);
-                    foreach (var sensorUnit in unit.SensorUnits)
-                    {
-                        w.Write(new byte[] { 0, 0, 0, sensorUnit });
-                        w.Write(new byte[28]);
-                    }
+                    w.Write(new byte[20 + 4 * 32]);
                     break;
                 case 0x89:
                     w.Write(new byte[128]);
