@@ -62,8 +62,8 @@ namespace Evvivo.Nr600Importer
               { 4, new ConversionParams{UnitValue = 5.0E-5f, OffsetValue = 0.000E-00f} },
               { 5, new ConversionParams{UnitValue = 2.0E-3f, OffsetValue = 0.000E-00f} },
               { 6, new ConversionParams{UnitValue = 1.0E-3f, OffsetValue = 0.000E-00f} },
-              { 7, new ConversionParams{UnitValue = 5.0E-3f, OffsetValue = 0.000E-00f} },
-              { 8, new ConversionParams{UnitValue = 2.0E-3f, OffsetValue = 0.000E-00f} }
+              { 7, new ConversionParams{UnitValue = 5.0E-4f, OffsetValue = 0.000E-00f} },
+              { 8, new ConversionParams{UnitValue = 2.0E-4f, OffsetValue = 0.000E-00f} }
         };
 
         private readonly List<string[]> unitSensor = new List<string[]>

@@ -38,14 +38,14 @@ namespace Evvivo.Nr600Importer
 
             var existedData = GetExistedSamplingDatas(ch);
             IEnumerable<float> convertedData;
-            // Ranges 1 and 2 are decoded as pulse and count. Other ranges scale by the table, and
-            // a range above 6 throws IndexOutOfRangeException.
+            // For input type 0, ranges 1 and 2 are decoded as pulse and count. Other ranges scale by
+            // the table, and a range above 6 throws IndexOutOfRangeException.
             switch (inputRange)
             {
-                case 1:
+                case 1 when InputType == 0:
                     convertedData = existedData.Select(data => MeasPulse((short)data));
                     break;
-                case 2:
+                case 2 when InputType == 0:
                     convertedData = existedData.Select(data => (float)MeasCount((short)data));
                     break;
                 default:
@@ -98,13 +98,13 @@ namespace Evvivo.Nr600Importer
         }
 
         /// <summary>
-        /// Adds 32500 and clears bits 14–15, which hold a scale index. E.g. data -32500 gives 0 ×
-        /// 0.01 = 0.
+        /// Adds 32500, wraps into 16 bits and clears bits 14–15, which hold a scale index. E.g. data
+        /// -32500 gives 0 × 0.01 = 0.
         /// </summary>
         private static float MeasPulse(short data)
         {
             var units = new float[] { 1.0E-02f, 1.0E-01f, 5.0E-01f, 1.0E+00f };
-            var value = data + 32500;
+            var value = (data + 32500) & 0xffff;
             return (value & ~0xc000) * units[value >> 14];
         }
 

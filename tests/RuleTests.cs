@@ -23,31 +23,35 @@ namespace Evvivo.Nr600Importer.Tests
             // HV04: channels 0 to 3 need option 0 and channel 4 option 1.
             var hv04 = Unit(3, 0x89, new Channel { Name = "c", Coupling = 2 }, new Channel { Name = "x", Option = 1 }, Ch("y", 0), Ch("z", 0), new Channel { Name = "d", Range = 4, Option = 1 });
             hv04.Samples = new Array[] { new short[] { 2000 }, new short[] { 2000 } };
+            var ca04Voltage = Unit(4, 0x88, Ch("e", 7));
+            ca04Voltage.InputType = 1;
+            ca04Voltage.Samples = new Array[] { new short[] { 1000 } };
 
-            var channels = LoadGood(Rdt(ha08, ca04, hv04));
+            var channels = LoadGood(Rdt(ha08, ca04, hv04, ca04Voltage));
 
-            Assert.Equal(new[] { "f_HA08(1)_a", "f_CA04(2)_b", "f_HV04(3)_c", "f_HV04(3)_d" }, channels.Select(c => c.ChannelName));
-            Assert.Equal(new[] { "mV", "[mm]", "V", "V" }, channels.Select(c => c.UnitY));
-            Assert.Equal(new[] { "test", "test,C", "test,DC-RMS", "test,DC" }, channels.Select(c => c.Comment));
-            Assert.Equal(new[] { 12f, 5f, 100f, 10f }, channels.Select(c => Importer.GetSamplingData(c.ChannelID)[0]));
+            Assert.Equal(new[] { "f_HA08(1)_a", "f_CA04(2)_b", "f_HV04(3)_c", "f_HV04(3)_d", "f_CA04(4)_e" }, channels.Select(c => c.ChannelName));
+            Assert.Equal(new[] { "mV", "[mm]", "V", "V", "[mV]" }, channels.Select(c => c.UnitY));
+            Assert.Equal(new[] { "test", "test,C", "test,DC-RMS", "test,DC", "test,DC" }, channels.Select(c => c.Comment));
+            Assert.Equal(new[] { 12f, 5f, 100f, 10f, 0.5f }, channels.Select(c => Importer.GetSamplingData(c.ChannelID)[0]));
         }
 
         [Fact]
         public void DecodesFv04PulseCountAndVoltage()
         {
             var pulse = Unit(1, 0x8b, new Channel { Name = "p", Coupling = 3 }, Ch("n", 2));
-            pulse.Samples = new Array[] { new short[] { -32500, -30000, -16016 }, new short[] { 1000, -32500, 0 } };
-            var voltage = Unit(2, 0x8b, Ch("v", 3));
+            pulse.Samples = new Array[] { new short[] { -32500, -30000, -16016, -32768 }, new short[] { 1000, -32500, 0, 0 } };
+            var voltage = Unit(2, 0x8b, Ch("v", 3), Ch("w", 1));
             voltage.InputType = 1;
-            voltage.Samples = new Array[] { new short[] { 1000, -1000, 0 } };
+            voltage.Samples = new Array[] { new short[] { 1000, -1000, 0, 0 }, new short[] { 1000, 0, 0, 0 } };
 
             var channels = LoadGood(Rdt(pulse, voltage));
 
-            Assert.Equal(new[] { "Hz", "count", "V" }, channels.Select(c => c.UnitY));
+            Assert.Equal(new[] { "Hz", "count", "V", "V" }, channels.Select(c => c.UnitY));
             Assert.Equal("test,AC-Fall", channels[0].Comment);
-            Assert.Equal(new[] { 0f, 25f, 10f }, Importer.GetSamplingData(1));
-            Assert.Equal(new[] { 33500f, 0f, 32500f }, Importer.GetSamplingData(2));
-            Assert.Equal(new[] { 1f, -1f, 0f }, Importer.GetSamplingData(3));
+            Assert.Equal(new[] { 0f, 25f, 10f, 16116f }, Importer.GetSamplingData(1));
+            Assert.Equal(new[] { 33500f, 0f, 32500f, 32500f }, Importer.GetSamplingData(2));
+            Assert.Equal(new[] { 1f, -1f, 0f, 0f }, Importer.GetSamplingData(3));
+            Assert.Equal(5f, Importer.GetSamplingData(4)[0]);
         }
 
         [Fact]
