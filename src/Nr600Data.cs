@@ -25,7 +25,7 @@ namespace Evvivo.Nr600Importer
         /// Starts as a one-element array, so a channel that never receives samples still reports
         /// SamplingCount 1.
         /// </summary>
-        public float[] SamlingData { get; set; } = new float[1];
+        public float[] SamplingData { get; set; } = new float[1];
         /// <summary>
         /// Maps to the common format. Unit numbers, input range and per-unit channel index are not
         /// carried over.
@@ -44,7 +44,7 @@ namespace Evvivo.Nr600Importer
                 OffsetX = this.OffsetX,
                 OffsetY = this.OffsetY,
                 TriggerTime = this.TriggerTime,
-                SamplingCount = this.SamlingData.Length,
+                SamplingCount = this.SamplingData.Length,
                 UnitX = this.UnitX,
                 UnitY = this.UnitY,
             };

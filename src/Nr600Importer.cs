@@ -39,7 +39,7 @@ namespace Evvivo.Nr600Importer
             return famosDatas.Values
                 .SelectMany(famosData => famosData, (famosData, enabledFamosData) => new { famosData, enabledFamosData })
                 .Where(x => x.enabledFamosData.ChannelId == channelId)
-                .Select(x => x.enabledFamosData.SamlingData).FirstOrDefault();
+                .Select(x => x.enabledFamosData.SamplingData).FirstOrDefault();
         }
         #endregion
 
@@ -127,13 +127,13 @@ namespace Evvivo.Nr600Importer
                 throw new InvalidDataException("File type identifier is wrong.[" + identifier + "]");
 
             var formatVersion = br.ReadInt32();
-            var supportedFormatVesion = (uint)(identifier.Equals("NR600R.DAT") ? 0x1030101 : 0x1030002);
+            var supportedFormatVersion = (uint)(identifier.Equals("NR600R.DAT") ? 0x1030101 : 0x1030002);
             // Older versions are accepted. Only versions newer than the supported one are
             // rejected.
-            if (formatVersion > supportedFormatVesion)
+            if (formatVersion > supportedFormatVersion)
             {
                 var loadedVersion = formatVersion.ToString("x08");
-                var supportedVersion = supportedFormatVesion.ToString("x08");
+                var supportedVersion = supportedFormatVersion.ToString("x08");
                 throw new InvalidDataException($"File format version error!.\n\nLoaded file version: 0x{loadedVersion}\nSupported version: 0x{supportedVersion} or less");
             }
             var shiftDataFlag = br.ReadByte();
@@ -180,7 +180,7 @@ namespace Evvivo.Nr600Importer
                 var unitRange = br.ReadInt32();
                 var unit = Nr600Unit.CreateInstance(fs, br, unitRange);
                 unit.FilePath = filePath;
-                var measOffserSection = br.ReadInt32();
+                var measOffsetSection = br.ReadInt32();
                 // Marks the start of the per-unit measurement section. The seek after the channel
                 // loops uses it, together with its word length, to land on the next unit.
                 var currPos = fs.Seek(0, SeekOrigin.Current);
@@ -253,7 +253,7 @@ namespace Evvivo.Nr600Importer
                 }
                 // Jumps to the section end the file declares, so any fields not read above are
                 // skipped.
-                fs.Seek(currPos + 4 * measOffserSection, SeekOrigin.Begin);
+                fs.Seek(currPos + 4 * measOffsetSection, SeekOrigin.Begin);
                 unit.SetUnitEnabled(this.famosDatas[unitId]);
                 this.units.Add(unit);
             }
@@ -306,7 +306,7 @@ namespace Evvivo.Nr600Importer
 
                     for (var channelCount = 0; channelCount < unit.ChannelCount; channelCount++)
                     {
-                        unit.ChannelIndexs.Add(br.ReadInt32());
+                        unit.ChannelIndexes.Add(br.ReadInt32());
                         unit.SamplingDatas.Add(new float[unit.SamplingDataCount]);
                     }
                     // Samples are interleaved per time step, one 4-byte value per channel.
@@ -326,13 +326,13 @@ namespace Evvivo.Nr600Importer
                         if (!data.ChannelEnabled) continue;
                         data.TriggerTime = triggerTimeValue;
                         data.OffsetX = offsetX;
-                        data.SamlingData = unit.SamplingDatas[enableChannelCount];
+                        data.SamplingData = unit.SamplingDatas[enableChannelCount];
 
                         // Scaling is skipped for the identity case. For example, slope 2 and
                         // offset 1 turn 3 into 7.
                         if (!data.SlopeY.Equals(1d) || !data.OffsetY.Equals(0d))
                         {
-                            data.SamlingData = data.SamlingData.Select(val => val * (float)data.SlopeY + (float)data.OffsetY).ToArray();
+                            data.SamplingData = data.SamplingData.Select(val => val * (float)data.SlopeY + (float)data.OffsetY).ToArray();
                         }
                         if (unit.InterpolatedDataEnabled)
                         {
@@ -341,8 +341,8 @@ namespace Evvivo.Nr600Importer
                             {
                                 // Sample ratio minus one gives the inserted points. For example,
                                 // 0.01 s against 0.001 s gives 9.
-                                var interpolationFcatorCnt = (int)(unit.SamplingRate / this.standardSamplingRate) - 1;
-                                data.Comment = data.Comment.TrimEnd('\0').JoinString(interpolationFcatorCnt + "points interpolated").CutByteString(256);
+                                var interpolationFactorCount = (int)(unit.SamplingRate / this.standardSamplingRate) - 1;
+                                data.Comment = data.Comment.TrimEnd('\0').JoinString(interpolationFactorCount + "points interpolated").CutByteString(256);
                             }
                         }
                         enableChannelCount++;
@@ -395,7 +395,7 @@ namespace Evvivo.Nr600Importer
                     CheckSamplingDataSize(fs, unit.ChannelCount, unit.SamplingDataCount, 2);
                     for (var channelCount = 0; channelCount < unit.ChannelCount; channelCount++)
                     {
-                        unit.ChannelIndexs.Add(br.ReadInt32());
+                        unit.ChannelIndexes.Add(br.ReadInt32());
                         unit.SamplingDatas.Add(new float[unit.SamplingDataCount]);
                     }
                     unit.ResetCurrentDataIndex();
@@ -457,18 +457,18 @@ namespace Evvivo.Nr600Importer
                         if (!data.ChannelEnabled) continue;
                         data.TriggerTime = unit.TriggerTime;
                         data.OffsetX = unit.OffsetX;
-                        data.SamlingData = unit.SamplingDataToMeasData(data.InputRange, enableChannelCount);
+                        data.SamplingData = unit.SamplingDataToMeasData(data.InputRange, enableChannelCount);
                         if (!data.SlopeY.Equals(1d) || !data.OffsetY.Equals(0d))
                         {
-                            data.SamlingData = data.SamlingData.Select(val => val * (float)data.SlopeY + (float)data.OffsetY).ToArray();
+                            data.SamplingData = data.SamplingData.Select(val => val * (float)data.SlopeY + (float)data.OffsetY).ToArray();
                         }
                         if (unit.InterpolatedDataEnabled)
                         {
                             data.DeltaX = unit.GetDeltaX(enableChannelCount, this.standardSamplingRate);
                             if (Math.Abs(data.DeltaX - this.standardSamplingRate) < 1.0)
                             {
-                                var interpolationFcatorCnt = (int)(unit.SamplingRate / this.standardSamplingRate) - 1;
-                                data.Comment = data.Comment.TrimEnd('\0').JoinString(interpolationFcatorCnt + "points interpolated").CutByteString(256);
+                                var interpolationFactorCount = (int)(unit.SamplingRate / this.standardSamplingRate) - 1;
+                                data.Comment = data.Comment.TrimEnd('\0').JoinString(interpolationFactorCount + "points interpolated").CutByteString(256);
                             }
                         }
                         enableChannelCount++;

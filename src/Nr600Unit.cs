@@ -13,14 +13,14 @@ namespace Evvivo.Nr600Importer
     {
         protected readonly FileStream fs;
         protected readonly BinaryReader br;
-        protected readonly Dictionary<int, string> MesUnitType;
+        protected readonly Dictionary<int, string> MeasUnitNames;
 
         protected Nr600Unit(FileStream fs, BinaryReader br, int unitType)
         {
             this.fs = fs;
             this.br = br;
             this.UnitType = unitType;
-            MesUnitType = new Dictionary<int, string>{
+            MeasUnitNames = new Dictionary<int, string>{
                 {0x81,"NR-TH08"},
                 {0x82,"NR-HA08"},
                 {0x83,"NR-ST04"},
@@ -49,7 +49,7 @@ namespace Evvivo.Nr600Importer
         public bool InterpolatedDataEnabled { get; protected set; }
         public short InputRange { get; protected set; }
         public string ChannelName { get; protected set; }
-        public List<int> ChannelIndexs { get; set; } = new List<int>();
+        public List<int> ChannelIndexes { get; set; } = new List<int>();
         public int ConvertFlagValue { get; protected set; }
         public byte[] UnitBytes { get; protected set; }
         public double OffsetY { get; protected set; }
@@ -243,7 +243,7 @@ namespace Evvivo.Nr600Importer
             // Shortens common words in the 16-byte label, e.g. "Voltage1" becomes "V1".
             x = x.Replace("Channel", "ch").Replace("Voltage", "V").Replace("Current", "I");
             string unitNum = $"{UnitNumber}";
-            string measUnitName = MesUnitType[UnitType].Replace("NR-", string.Empty);
+            string measUnitName = MeasUnitNames[UnitType].Replace("NR-", string.Empty);
             string channelName = $"{measUnitName}({unitNum})_{x}";
             return (Path.GetFileNameWithoutExtension(FilePath).CutLeftString(16) + "_" + channelName).CutByteString(256);
         }

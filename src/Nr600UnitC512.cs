@@ -154,7 +154,7 @@ namespace Evvivo.Nr600Importer
             string x = br.ReadBytes(16).GetEncodedString().TrimEnd('\0');
             x = x.Replace("Channel", "ch").Replace("Voltage", "V").Replace("Current", "I");
             string unitNum = $"{UnitNumber}";
-            string measUnitName = MesUnitType[UnitType].Replace("NR-", string.Empty);
+            string measUnitName = MeasUnitNames[UnitType].Replace("NR-", string.Empty);
             string channelName = $"{measUnitName}({unitNum})_{messageName[messageIndex.Dequeue()]}_{x}";
             return (Path.GetFileNameWithoutExtension(FilePath).CutLeftString(16) + "_" + channelName).CutByteString(256);
         }
