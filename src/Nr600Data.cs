@@ -6,7 +6,7 @@ namespace Evvivo.Nr600Importer
     class Nr600Data
     {
         public int UnitNumber { get; set; }
-        public int UnitId { get; set; }
+        public int UnitType { get; set; }
         public short InputRange { get; set; }
         public int ChannelId { get; set; }
         public int UnitChannelId { get; set; }

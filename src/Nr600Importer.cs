@@ -167,7 +167,7 @@ namespace Evvivo.Nr600Importer
             if (fixedUnitCount != 8) throw new InvalidDataException("Fixed unit count is wrong.");
             // Skips the fixed-unit table, which is always 8 words given the check above.
             fs.SkipInt32(fixedUnitCount);
-            var standardRange = br.ReadInt32();
+            var standardUnitId = br.ReadInt32();
             fs.SkipInt32(6);
             var importUnitCount = br.ReadInt32();
             var channelId = 1;
@@ -177,8 +177,8 @@ namespace Evvivo.Nr600Importer
                 // A unit id repeated in the file makes Add throw, which fails the load.
                 this.famosDatas.Add(unitId, new List<Nr600Data>());
                 var famosData = this.famosDatas[unitId];
-                var unitRange = br.ReadInt32();
-                var unit = Nr600Unit.CreateInstance(fs, br, unitRange);
+                var measUnitType = br.ReadInt32();
+                var unit = Nr600Unit.CreateInstance(fs, br, measUnitType);
                 unit.FilePath = filePath;
                 var measOffsetSection = br.ReadInt32();
                 // Marks the start of the per-unit measurement section. The seek after the channel
@@ -188,9 +188,9 @@ namespace Evvivo.Nr600Importer
                 var baseSamplingTime = br.ReadUInt16();
                 var baseSamplingTimeUnit = br.ReadUInt16();
                 unit.SamplingRate = this.GetDeltaTimeSec(baseSamplingTime, baseSamplingTimeUnit);
-                // The unit whose id equals the standard range value supplies the reference rate
+                // The unit whose id equals the standard unit id supplies the reference rate
                 // that the interpolation checks compare against.
-                if (unitId.Equals(standardRange))
+                if (unitId.Equals(standardUnitId))
                 {
                     this.standardSamplingRate = unit.SamplingRate;
                 }
@@ -206,10 +206,10 @@ namespace Evvivo.Nr600Importer
                 for (var dataCount = 0; dataCount < validDataCount; dataCount++)
                 {
                     unit.LoadChMeasurementSettingData();
-                    var famosDataEx = new Nr600Data
+                    var channelData = new Nr600Data
                     {
                         UnitNumber = unitId,
-                        UnitId = unitRange,
+                        UnitType = measUnitType,
                         InputRange = unit.InputRange,
                         FileName = filePath,
                         ChannelId = channelId++,
@@ -221,7 +221,7 @@ namespace Evvivo.Nr600Importer
                         UnitY = unit.ConvertUnitYString(unit.InputRange, dataCount).CutByteString(256),
                         ChannelEnabled = unit.IsEnableData(unit.InputRange, dataCount)
                     };
-                    famosData.Add(famosDataEx);
+                    famosData.Add(channelData);
                 }
                 // Display settings follow in the same channel order as the measurement settings.
                 foreach (var unitData in famosData)

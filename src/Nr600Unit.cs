@@ -176,12 +176,12 @@ namespace Evvivo.Nr600Importer
 
         public double FileTimeExToDouble(CFileTimeEx fileTime)
         {
-            const uint x = 27846559u;
-            const uint y = 3788865536u;
+            const uint tickBaseHigh = 27846559u;
+            const uint tickBaseLow = 3788865536u;
 
             // Subtracts a fixed 64-bit tick base split into high and low 32-bit words, then
             // divides by 1e7, so 100 ns ticks become seconds.
-            return ((long)((fileTime.HIDWORD - x) * 0x100000000ul + fileTime.LODWORD - y)) / 1.0E+07d;
+            return ((long)((fileTime.HIDWORD - tickBaseHigh) * 0x100000000ul + fileTime.LODWORD - tickBaseLow)) / 1.0E+07d;
         }
         public void ResetCurrentDataIndex()
         {
@@ -239,12 +239,12 @@ namespace Evvivo.Nr600Importer
 
         public virtual string GenerateChannelDisplayName()
         {
-            string x = br.ReadBytes(16).GetEncodedString().TrimEnd('\0');
+            string label = br.ReadBytes(16).GetEncodedString().TrimEnd('\0');
             // Shortens common words in the 16-byte label, e.g. "Voltage1" becomes "V1".
-            x = x.Replace("Channel", "ch").Replace("Voltage", "V").Replace("Current", "I");
+            label = label.Replace("Channel", "ch").Replace("Voltage", "V").Replace("Current", "I");
             string unitNum = $"{UnitNumber}";
             string measUnitName = MeasUnitNames[UnitType].Replace("NR-", string.Empty);
-            string channelName = $"{measUnitName}({unitNum})_{x}";
+            string channelName = $"{measUnitName}({unitNum})_{label}";
             return (Path.GetFileNameWithoutExtension(FilePath).CutLeftString(16) + "_" + channelName).CutByteString(256);
         }
 

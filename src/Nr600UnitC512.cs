@@ -151,11 +151,11 @@ namespace Evvivo.Nr600Importer
 
         public override string GenerateChannelDisplayName()
         {
-            string x = br.ReadBytes(16).GetEncodedString().TrimEnd('\0');
-            x = x.Replace("Channel", "ch").Replace("Voltage", "V").Replace("Current", "I");
+            string label = br.ReadBytes(16).GetEncodedString().TrimEnd('\0');
+            label = label.Replace("Channel", "ch").Replace("Voltage", "V").Replace("Current", "I");
             string unitNum = $"{UnitNumber}";
             string measUnitName = MeasUnitNames[UnitType].Replace("NR-", string.Empty);
-            string channelName = $"{measUnitName}({unitNum})_{messageName[messageIndex.Dequeue()]}_{x}";
+            string channelName = $"{measUnitName}({unitNum})_{messageName[messageIndex.Dequeue()]}_{label}";
             return (Path.GetFileNameWithoutExtension(FilePath).CutLeftString(16) + "_" + channelName).CutByteString(256);
         }
 
