@@ -26,9 +26,9 @@ namespace Evvivo.Nr600Importer
         public FamosDataEx[] GetEnabledFamosData()
         {
             return famosDatas.Values
-                .SelectMany(famosData => famosData, (famosData, enabledFamosData) => new { famosData, enabledFamosData })
-                .Where(x => x.enabledFamosData.ChannelEnabled)
-                .Select(x => x.enabledFamosData.ToFamosDataEx()).ToArray();
+                .SelectMany(famosData => famosData)
+                .Where(data => data.ChannelEnabled)
+                .Select(data => data.ToFamosDataEx()).ToArray();
         }
         /// <summary>
         /// Returns null when no channel has this id. The id is matched whether or not the channel
@@ -37,16 +37,13 @@ namespace Evvivo.Nr600Importer
         public float[] GetSamplingData(int channelId)
         {
             return famosDatas.Values
-                .SelectMany(famosData => famosData, (famosData, enabledFamosData) => new { famosData, enabledFamosData })
-                .Where(x => x.enabledFamosData.ChannelId == channelId)
-                .Select(x => x.enabledFamosData.SamplingData).FirstOrDefault();
+                .SelectMany(famosData => famosData)
+                .Where(data => data.ChannelId == channelId)
+                .Select(data => data.SamplingData).FirstOrDefault();
         }
         #endregion
 
         #region ﾃﾞｰﾀ処理
-        /// <summary>
-        /// Not referenced here. LoadHeaders repeats these values as literals.
-        /// </summary>
         private const uint SupportedRdtFileVersion = 0x1030101u;
         private const uint SupportedUdtFileVersion = 0x1030002u;
 
@@ -127,7 +124,7 @@ namespace Evvivo.Nr600Importer
                 throw new InvalidDataException("File type identifier is wrong.[" + identifier + "]");
 
             var formatVersion = br.ReadInt32();
-            var supportedFormatVersion = (uint)(identifier.Equals("NR600R.DAT") ? 0x1030101 : 0x1030002);
+            var supportedFormatVersion = identifier.Equals("NR600R.DAT") ? SupportedRdtFileVersion : SupportedUdtFileVersion;
             // Older versions are accepted. Only versions newer than the supported one are
             // rejected.
             if (formatVersion > supportedFormatVersion)

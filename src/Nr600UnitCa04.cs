@@ -119,8 +119,7 @@ namespace Evvivo.Nr600Importer
 
             // Throws KeyNotFoundException for a range missing from the table, e.g. range 0 under
             // the speed or displacement tables.
-            return existedData.Select(data => new { data, param = converter[inputRange] })
-                .Select(x => x.data * x.param.UnitValue + x.param.OffsetValue)
+            return existedData.Select(data => data * converter[inputRange].UnitValue + converter[inputRange].OffsetValue)
                 .ToArray();
         }
 

@@ -49,8 +49,7 @@ namespace Evvivo.Nr600Importer
                     convertedData = existedData.Select(data => (float)MeasCount((short)data));
                     break;
                 default:
-                    convertedData = existedData.Select(data => new { data, param = converterUnits[(int)inputRange] })
-                        .Select(x => x.data * x.param.units + x.param.offset);
+                    convertedData = existedData.Select(data => data * converterUnits[inputRange].units + converterUnits[inputRange].offset);
                     break;
             }
 

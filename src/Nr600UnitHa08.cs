@@ -35,8 +35,7 @@ namespace Evvivo.Nr600Importer
         public override float[] SamplingDataToMeasData(short inputRange, int ch)
         {
             var existedData = GetExistedSamplingDatas(ch);
-            var converted = existedData.Select(data => new { data, param = converterUnits[inputRange] })
-                .Select(x => x.data * x.param[0] + x.param[1]);
+            var converted = existedData.Select(data => data * converterUnits[inputRange][0] + converterUnits[inputRange][1]);
             return converted.ToArray();
         }
 

@@ -76,8 +76,7 @@ namespace Evvivo.Nr600Importer
             // enumeration; ToArray forces that to happen here. No sampling data yields an empty
             // array.
             return GetExistedSamplingDatas(ch)
-                .Select((data) => new { data, param = converterUnits[inputRange] })
-                .Select(x => x.data * x.param[0] + x.param[1]).ToArray();
+                .Select(data => data * converterUnits[inputRange][0] + converterUnits[inputRange][1]).ToArray();
         }
 
         /// <summary>

@@ -47,8 +47,7 @@ namespace Evvivo.Nr600Importer
             // An out-of-table input range throws during ToArray, unlike ConvertUnitYString, which
             // raises InvalidDataException.
             return GetExistedSamplingDatas(ch)
-                .Select((data) => new { data, param = converterUnits[inputRange] })
-                    .Select(x => x.data * x.param[0] + x.param[1]).ToArray();
+                .Select(data => data * converterUnits[inputRange][0] + converterUnits[inputRange][1]).ToArray();
         }
 
         /// <summary>

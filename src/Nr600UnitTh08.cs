@@ -52,8 +52,7 @@ namespace Evvivo.Nr600Importer
         public override float[] SamplingDataToMeasData(short inputRange, int ch)
         {
             return GetExistedSamplingDatas(ch)
-                    .Select((data) => new { data, param = converterUnits[inputRange] })
-                        .Select(x => x.data * x.param[0] + x.param[1]).ToArray();
+                    .Select(data => data * converterUnits[inputRange][0] + converterUnits[inputRange][1]).ToArray();
         }
 
         /// <summary>
