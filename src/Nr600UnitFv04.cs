@@ -103,11 +103,11 @@ namespace Evvivo.Nr600Importer
         private static float MeasPulse(short data)
         {
             var units = new float[] { 1.0E-02f, 1.0E-01f, 5.0E-01f, 1.0E+00f };
-            var value = (data + 32500) & 0xffff;
+            var value = MeasCount(data);
             return (value & ~0xc000) * units[value >> 14];
         }
 
-        private ushort MeasCount(short data)
+        private static ushort MeasCount(short data)
         {
             // Wraps the sum into 16 bits and keeps it unsigned.
             return (ushort)((data + 32500) & 0xffff);
